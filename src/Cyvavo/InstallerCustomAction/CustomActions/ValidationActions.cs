@@ -676,11 +676,9 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                         {
                             sbResult.AppendLine("Ověření SQL Serveru pro instalaci není vybráno.");
                         }
-
-                        // The credential check depends on the converted value of
-                        // SQL_INSTALLER_WINLOGIN, whether or not the check just above found that
-                        // value valid.
-                        if (!Util.ConvertValue<bool>(sqlInstallerUseWin))
+                        // The credentials are checked only when SQL_INSTALLER_WINLOGIN is a valid
+                        // checkbox value and is off, as for SQL_CON_WINLOGIN above.
+                        else if (!Util.ConvertValue<bool>(sqlInstallerUseWin))
                         {
                             // Username
                             string sqlUsername = aSession.GetProperty("SQL_INSTALLER_USERNAME");

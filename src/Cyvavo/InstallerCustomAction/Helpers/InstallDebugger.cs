@@ -1,5 +1,6 @@
 using Cyvavo.InstallerCustomAction.Classes;
 using Cyvavo.InstallerCustomAction.GeneratedByAdvanceInstaller;
+using System;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
@@ -17,7 +18,10 @@ namespace Cyvavo.InstallerCustomAction.Helpers
         /// </example>
         public static void ShowDebugMessagebox(MsiSession session, [CallerMemberName] string caller = "")
         {
-            MessageBox.Show(new Win32Window(session.GetMsiWindowHandle()), "Attach your debugger now! " + Chars.Enter + caller, "Advanced Installer custom action");
+            // Without an installer window the box has no owner: an owner whose handle is zero is
+            // not accepted everywhere (Mono's MessageBox fails on it).
+            IntPtr msiWindow = session.GetMsiWindowHandle();
+            MessageBox.Show(msiWindow == IntPtr.Zero ? null : new Win32Window(msiWindow), "Attach your debugger now! " + Chars.Enter + caller, "Advanced Installer custom action");
         }
     }
 }
