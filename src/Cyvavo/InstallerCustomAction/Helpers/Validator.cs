@@ -20,9 +20,10 @@ namespace Cyvavo.InstallerCustomAction.Helpers
         public int MaxPort => 65535;
 
         /// <summary>
-        /// Znaky, které Windows nepovolují v cestě (dvojtečka je povolena jen za písmenem disku)
+        /// Znaky, které Windows nepovolují v cestě (dvojtečka je povolena jen za písmenem disku,
+        /// lomítko Windows berou jako oddělovač)
         /// </summary>
-        private static readonly char[] invalidPathChars = { '<', '>', ':', '"', '/', '|', '?', '*' };
+        private static readonly char[] invalidPathChars = { '<', '>', ':', '"', '|', '?', '*' };
 
         /// <summary>
         /// Znaky, které Windows nepovolují v názvu účtu
