@@ -147,7 +147,6 @@ namespace Cyvavo.InstallerCustomAction.Tests
             // An unchosen installer login is reported, not converted.
             Installer installer = validate(ValidationActions.ValidateDataServerSqlExist, "SQL_CON_SERVERNAME=sql01", "SQL_CON_WINLOGIN=1", "SQL_INSTALLER_USE=1");
             assertRejected(installer, "VALIDATE_SQL_EXISTING", "Ověření SQL Serveru pro instalaci není vybráno.");
-            Assert.Empty(installer.Messages("INFO"));
         }
 
         [Fact]

@@ -23,6 +23,8 @@ namespace Cyvavo.InstallerCustomAction.Tests
         [Theory]
         [InlineData(@"d:\Program Files\Cyvavo\", true)]
         [InlineData(@"\\server\share", true)]
+        [InlineData(@"C:/Program Files/Cyvavo", true)]
+        [InlineData(@"\\fs01/cyvavo", true)]
         [InlineData(@"\\server", false)]
         [InlineData(@"C:Cyvavo", false)]
         [InlineData(@"Cyvavo\logs", false)]

@@ -71,8 +71,9 @@ namespace Cyvavo.InstallerCustomAction.Helpers
         }
 
         /// <summary>
-        /// Absolutní cesta Windows: písmeno disku a ":\", nebo "\\server\sdílení". Hodnoty jsou cesty
-        /// Windows i při běhu na jiném systému, proto se nepoužívá třída Path.
+        /// Absolutní cesta Windows: písmeno disku a ":\", nebo "\\server\sdílení" (lomítko platí jako
+        /// zpětné lomítko). Hodnoty jsou cesty Windows i při běhu na jiném systému, proto se nepoužívá
+        /// třída Path.
         /// </summary>
         public bool IsValidFolderPath(string path)
         {
@@ -81,6 +82,7 @@ namespace Cyvavo.InstallerCustomAction.Helpers
                 return false;
             }
 
+            path = path.Replace('/', '\\');
             if (path.Length >= 3 && isAsciiLetter(path[0]) && path[1] == ':' && path[2] == '\\')
             {
                 return path.IndexOfAny(invalidPathChars, 3) < 0;
