@@ -169,6 +169,11 @@ namespace Cyvavo.InstallerCustomAction.Tests
                 Assert.Equal("8766", installer["DATA_SERVER_PORT"]);
                 Assert.Equal("10.0.0.5", installer["ALLOWED_ADDRESS"]);
                 Assert.Equal("0", installer["IS_NETWORK_LOG_STORAGE_EMPTY"]);
+
+                folder.Write("appsettings.json", DataServerJson.Replace("Integrated Security=False", "Integrated Security=SSPI"));
+                Installer windowsLogin = new Installer("APPDIR=" + folder.Path);
+                Assert.Equal(0, windowsLogin.Run(AppSettingActions.GetDataServerAppSettings));
+                Assert.Equal("1", windowsLogin["SQL_CON_WINLOGIN"]);
             }
         }
 
@@ -199,7 +204,7 @@ namespace Cyvavo.InstallerCustomAction.Tests
         }
 
         [Fact]
-        public void SetDataServerAppSettingsWritesTheInstanceForIntegratedSecurity()
+        public void SetDataServerAppSettingsWritesTheChosenAuthentication()
         {
             using (TestFolder folder = new TestFolder())
             {
@@ -211,6 +216,11 @@ namespace Cyvavo.InstallerCustomAction.Tests
                 Assert.Equal($@"Data Source={Environment.MachineName}\CYVAVO;Initial Catalog=cyvavo_cs;Integrated Security=True",
                     (string)databases["cyvavo_cs"]["connectionString"]);
                 Assert.Equal("10.0.0.9", (string)JObject.Parse(File.ReadAllText(json))["AspeCyvavo"]["AllowedAddresses"]["IpAddress"]);
+
+                Installer sqlLogin = new Installer($@"CustomActionData={folder.Path};data02;8766;HASH;\\srv\s;E:\log;10.0.0.9;0;CYVAVO;SQL02;u;p;1;;");
+                Assert.Equal(0, sqlLogin.Run(AppSettingActions.SetDataServerAppSettings));
+                Assert.Equal("Data Source=SQL02;Initial Catalog=cyvavo_cs;User ID=u;Password=p",
+                    (string)JObject.Parse(File.ReadAllText(json))["AspeCyvavo"]["CoreDatabases"]["cyvavo_cs"]["connectionString"]);
             }
         }
 

@@ -384,9 +384,9 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // With integrated security the converted instance name is the data source;
                 // otherwise the separately entered server name is used.
                 string sqlServer = integratedSecurity ? sqlserver : sqlServerName;
-                // Integrated security is written as true if either flag is set. When it is, the
-                // user name and password are still passed along.
-                bool sqlIntegratedSecurity = integratedSecurity || saveSqlData;
+                // Integrated security is written only when it was chosen; otherwise the SQL user
+                // name and password go into the connection strings.
+                bool sqlIntegratedSecurity = integratedSecurity;
                 setDataServerJsonData(jsonPath, appServerName, appServerPort,
                     certifiHash, sharedFolder, networkLogFolder, allowedIps,
                     sqlServer, sqlIntegratedSecurity, sqlUsername,
@@ -883,7 +883,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
         private static void extractAppServerCerfiticateHash(AppServerAppSettingsWrapper wrapper)
         {
-            Process netshProcess = new Process
+            using (Process netshProcess = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -894,30 +894,31 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     UseShellExecute = false,
                     CreateNoWindow = true
                 }
-            };
-
-            netshProcess.Start();
-            // Standard output is read to the end before WaitForExit, so the process cannot stall
-            // on a full output pipe while this side waits for it to exit.
-            string output = netshProcess.StandardOutput.ReadToEnd();
-            string stderr = netshProcess.StandardError.ReadToEnd();
-            netshProcess.WaitForExit();
-
-            // A nonzero exit code or empty output means no usable binding list. The captured
-            // stderr goes into the message so the installer log shows why.
-            if (netshProcess.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
+            })
             {
-                throw new Exception($"Chyba při načítání SSL certifikátu pro port {wrapper.AppServerPort}.{Chars.Enter}{stderr}{Chars.Enter}");
-            }
+                netshProcess.Start();
+                // Standard output is read to the end before WaitForExit, so the process cannot
+                // stall on a full output pipe while this side waits for it to exit.
+                string output = netshProcess.StandardOutput.ReadToEnd();
+                string stderr = netshProcess.StandardError.ReadToEnd();
+                netshProcess.WaitForExit();
 
-            // Match the certificate thumbprint from netsh output
-            Match match = Regex.Match(output, @"Certificate Hash\s*:\s*([0-9a-fA-F]{40})");
-            if (!match.Success)
-            {
-                throw new ArgumentException("Certifikát nenalezen!");
-            }
+                // A nonzero exit code or empty output means no usable binding list. The captured
+                // stderr goes into the message so the installer log shows why.
+                if (netshProcess.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
+                {
+                    throw new Exception($"Chyba při načítání SSL certifikátu pro port {wrapper.AppServerPort}.{Chars.Enter}{stderr}{Chars.Enter}");
+                }
 
-            wrapper.CertificateHash = match.Groups[1].Value;
+                // Match the certificate thumbprint from netsh output
+                Match match = Regex.Match(output, @"Certificate Hash\s*:\s*([0-9a-fA-F]{40})");
+                if (!match.Success)
+                {
+                    throw new ArgumentException("Certifikát nenalezen!");
+                }
+
+                wrapper.CertificateHash = match.Groups[1].Value;
+            }
         }
 
         private static void setAppServerJsonData(string jsonPath, string appServerHost, string appServerPort,
@@ -1110,7 +1111,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             // Looks up the HTTPS binding at ServerPort. That port comes from AppDiscovery.config,
             // so this must run after extractDataServerConfigDiscovery and before ServerPort is
             // reset to 8766.
-            Process netshProcess = new Process
+            using (Process netshProcess = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -1121,28 +1122,29 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     UseShellExecute = false,
                     CreateNoWindow = true
                 }
-            };
-
-            netshProcess.Start();
-            string output = netshProcess.StandardOutput.ReadToEnd();
-            string stderr = netshProcess.StandardError.ReadToEnd();
-            netshProcess.WaitForExit();
-
-            // A nonzero exit code or empty output means no usable binding list. The captured
-            // stderr goes into the message so the installer log shows why.
-            if (netshProcess.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
+            })
             {
-                throw new Exception($"Chyba při načítání SSL certifikátu pro port {wrapper.ServerPort}.{Chars.Enter}{stderr}{Chars.Enter}");
-            }
+                netshProcess.Start();
+                string output = netshProcess.StandardOutput.ReadToEnd();
+                string stderr = netshProcess.StandardError.ReadToEnd();
+                netshProcess.WaitForExit();
 
-            // Match the certificate thumbprint from netsh output
-            Match match = Regex.Match(output, @"Certificate Hash\s*:\s*([0-9a-fA-F]{40})");
-            if (!match.Success)
-            {
-                throw new ArgumentException("Certifikát nenalezen!");
-            }
+                // A nonzero exit code or empty output means no usable binding list. The captured
+                // stderr goes into the message so the installer log shows why.
+                if (netshProcess.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
+                {
+                    throw new Exception($"Chyba při načítání SSL certifikátu pro port {wrapper.ServerPort}.{Chars.Enter}{stderr}{Chars.Enter}");
+                }
 
-            wrapper.CertificateHash = match.Groups[1].Value;
+                // Match the certificate thumbprint from netsh output
+                Match match = Regex.Match(output, @"Certificate Hash\s*:\s*([0-9a-fA-F]{40})");
+                if (!match.Success)
+                {
+                    throw new ArgumentException("Certifikát nenalezen!");
+                }
+
+                wrapper.CertificateHash = match.Groups[1].Value;
+            }
         }
 
         private static void setDataServerJsonData(string jsonPath, string serverHost,

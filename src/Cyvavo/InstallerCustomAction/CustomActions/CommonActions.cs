@@ -656,10 +656,12 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     processStartInfo.Arguments = arguments;
                     processStartInfo.UseShellExecute = false;
                     processStartInfo.CreateNoWindow = true;
-                    Process process = Process.Start(processStartInfo);
-                    // Waits for the uninstaller to exit so the registry check below sees the
-                    // finished state. Its exit code is not inspected.
-                    process?.WaitForExit();
+                    using (Process process = Process.Start(processStartInfo))
+                    {
+                        // Waits for the uninstaller to exit so the registry check below sees the
+                        // finished state. Its exit code is not inspected.
+                        process?.WaitForExit();
+                    }
                     // For the non-quiet uninstall, the property is recomputed from whether the
                     // uninstall registry key still exists afterwards. If the user cancels the
                     // interactive uninstaller, the key stays and the property becomes false. With

@@ -40,7 +40,8 @@ namespace Cyvavo.InstallerCustomAction.Helpers
         {
             if (key.Length < keyLength) key += new string('*', keyLength - key.Length);
 
-            cryptographicKey = Encoding.UTF8.GetBytes(key.Substring(0, keyLength));
+            // A character outside ASCII takes several bytes; only the first eight bytes are kept.
+            cryptographicKey = Encoding.UTF8.GetBytes(key.Substring(0, keyLength)).Take(keyLength).ToArray();
         }
 
         public Cryptography()
@@ -173,28 +174,34 @@ namespace Cyvavo.InstallerCustomAction.Helpers
 
         private byte[] encodeByteArray(byte[] pole)
         {
-            var memoryStream = new MemoryStream();
-            var cryptoStream = new CryptoStream(
+            using (var memoryStream = new MemoryStream())
+            using (var transform = cryptoProvider.CreateEncryptor(cryptographicKey, initializationVector))
+            using (var cryptoStream = new CryptoStream(
                 memoryStream,
-                cryptoProvider.CreateEncryptor(cryptographicKey, initializationVector),
+                transform,
                 CryptoStreamMode.Write
-            );
-            cryptoStream.Write(pole, 0, pole.Length);
-            cryptoStream.FlushFinalBlock();
-            return memoryStream.ToArray();
+            ))
+            {
+                cryptoStream.Write(pole, 0, pole.Length);
+                cryptoStream.FlushFinalBlock();
+                return memoryStream.ToArray();
+            }
         }
 
         private byte[] decodeByteArray(byte[] pole)
         {
-            var memoryStream = new MemoryStream();
-            var cryptoStream = new CryptoStream(
+            using (var memoryStream = new MemoryStream())
+            using (var transform = cryptoProvider.CreateDecryptor(cryptographicKey, initializationVector))
+            using (var cryptoStream = new CryptoStream(
                 memoryStream,
-                cryptoProvider.CreateDecryptor(cryptographicKey, initializationVector),
+                transform,
                 CryptoStreamMode.Write
-            );
-            cryptoStream.Write(pole, 0, pole.Length);
-            cryptoStream.FlushFinalBlock();
-            return memoryStream.ToArray();
+            ))
+            {
+                cryptoStream.Write(pole, 0, pole.Length);
+                cryptoStream.FlushFinalBlock();
+                return memoryStream.ToArray();
+            }
         }
     }
 }

@@ -67,9 +67,10 @@ namespace Cyvavo.InstallerCustomAction.Helpers
                         initialCatalog = value;
                         break;
                     case "integrated security":
-                        // bool.Parse accepts only "true" or "false" in any case, so a value such
-                        // as "SSPI" or "yes" throws FormatException here.
-                        integratedSecurity = bool.Parse(value);
+                        // SQL Server also takes "SSPI", "yes" and "no" in any case; any other
+                        // value than "true" or "false" throws FormatException here.
+                        string lowerValue = value.ToLowerInvariant();
+                        integratedSecurity = lowerValue == "sspi" || lowerValue == "yes" || (lowerValue != "no" && bool.Parse(value));
                         break;
                     case "user id":
                         userId = value;
