@@ -44,7 +44,7 @@ namespace Cyvavo.InstallerCustomAction.Classes {
     /// This captures the current values, so later property changes don't reach the returned
     /// ConnectionInfo.
     /// </summary>
-    public ConnectionInfo CreateConnetionInfo(string databaseName) {
+    public ConnectionInfo CreateConnectionInfo(string databaseName) {
 
       return new ConnectionInfo(ServerName, databaseName, IntegratedSecurity, UserID, Password, CreateSqlConnectionString(databaseName));
 

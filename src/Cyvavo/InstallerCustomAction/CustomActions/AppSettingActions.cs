@@ -125,10 +125,10 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // A non-empty change list marks maintenance. Repair is counted only when
                 // maintenance is not, and either mode triggers reconciliation with the saved
                 // snapshot. A fresh install writes the passed values as they are.
-                bool isMaintenaceMode = !string.IsNullOrWhiteSpace(changeListType);
-                bool isRepairMode = !isMaintenaceMode && !string.IsNullOrWhiteSpace(openedModes);
+                bool isMaintenanceMode = !string.IsNullOrWhiteSpace(changeListType);
+                bool isRepairMode = !isMaintenanceMode && !string.IsNullOrWhiteSpace(openedModes);
 
-                if (isMaintenaceMode || isRepairMode)
+                if (isMaintenanceMode || isRepairMode)
                 {
                     // Reads the snapshot written by GetClientAppSettings. In maintenance or repair
                     // runs that file must exist, or the action fails with 1.
@@ -225,7 +225,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string appServerPort = Util.ConvertValue<string>(args[2]);
                 string dataServerName = Util.ConvertValue<string>(args[3]);
                 string dataServerPort = Util.ConvertValue<string>(args[4]);
-                string certifiHash = Util.ConvertValue<string>(args[5]);
+                string certificateHash = Util.ConvertValue<string>(args[5]);
                 string sessionDelay = Util.ConvertValue<string>(args[6]);
                 string sessionTimeout = Util.ConvertValue<string>(args[7]);
                 string ldap = Util.ConvertValue<string>(args[8]);
@@ -236,10 +236,10 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string changeListType = Util.ConvertValue<string>(args[13]);
                 string openedModes = Util.ConvertValue<string>(args[14]);
 
-                bool isMaintenaceMode = !string.IsNullOrWhiteSpace(changeListType);
-                bool isRepairMode = !isMaintenaceMode && !string.IsNullOrWhiteSpace(openedModes);
+                bool isMaintenanceMode = !string.IsNullOrWhiteSpace(changeListType);
+                bool isRepairMode = !isMaintenanceMode && !string.IsNullOrWhiteSpace(openedModes);
 
-                if (isMaintenaceMode || isRepairMode)
+                if (isMaintenanceMode || isRepairMode)
                 {
                     // Reads the app server snapshot written by GetAppServerAppSettings. It must
                     // exist in maintenance or repair runs.
@@ -249,7 +249,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     appServerPort = correctPropertyValue(session, appServerPort, appSettings.AppServerPort, "APP_SERVER_PORT");
                     dataServerName = correctPropertyValue(session, dataServerName, appSettings.DataServerHost, "DATA_SERVER_NAME");
                     dataServerPort = correctPropertyValue(session, dataServerPort, appSettings.DataServerPort, "DATA_SERVER_PORT");
-                    certifiHash = correctPropertyValue(session, certifiHash, appSettings.CertificateHash, "CERTIFICATE_HASH");
+                    certificateHash = correctPropertyValue(session, certificateHash, appSettings.CertificateHash, "CERTIFICATE_HASH");
                     sessionDelay = correctPropertyValue(session, sessionDelay, appSettings.SessionDelay, "SESSION_DELAY");
                     sessionTimeout = correctPropertyValue(session, sessionTimeout, appSettings.SessionTimeout, "SESSION_TIMEOUT");
                     ldap = correctPropertyValue(session, ldap, appSettings.Ldap, "DOMAIN_NAME");
@@ -264,7 +264,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // Argument order differs from the parse order here: the certificate comes before
                 // the data server host and port, matching the setAppServerJsonData signature.
                 setAppServerJsonData(jsonPath, appServerName, appServerPort,
-                    certifiHash, dataServerName, dataServerPort, sessionDelay,
+                    certificateHash, dataServerName, dataServerPort, sessionDelay,
                     sessionTimeout, ldap, licenseType, sharedFolder, storageFolder,
                     networkLogFolder);
             }
@@ -342,7 +342,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string appdir = Util.ConvertValue<string>(args[0]);
                 string appServerName = Util.ConvertValue<string>(args[1]);
                 string appServerPort = Util.ConvertValue<string>(args[2]);
-                string certifiHash = Util.ConvertValue<string>(args[3]);
+                string certificateHash = Util.ConvertValue<string>(args[3]);
                 string sharedFolder = Util.ConvertValue<string>(args[4]);
                 string networkLogFolder = Util.ConvertValue<string>(args[5]);
                 string allowedIps = Util.ConvertValue<string>(args[6]);
@@ -356,17 +356,17 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     .GetNewInstanceDataSource(Util.ConvertValue<string>(args[8]));
                 string sqlServerName = Util.ConvertValue<string>(args[9]);
                 string sqlUsername = Util.ConvertValue<string>(args[10]);
-                string sqlPasword = Util.ConvertValue<string>(args[11]);
+                string sqlPassword = Util.ConvertValue<string>(args[11]);
 
                 bool saveSqlData = Util.ConvertValue<bool>(args[12]);
 
                 string changeListType = Util.ConvertValue<string>(args[13]);
                 string openedModes = Util.ConvertValue<string>(args[14]);
 
-                bool isMaintenaceMode = !string.IsNullOrWhiteSpace(changeListType);
-                bool isRepairMode = !isMaintenaceMode && !string.IsNullOrWhiteSpace(openedModes);
+                bool isMaintenanceMode = !string.IsNullOrWhiteSpace(changeListType);
+                bool isRepairMode = !isMaintenanceMode && !string.IsNullOrWhiteSpace(openedModes);
 
-                if (isMaintenaceMode || isRepairMode)
+                if (isMaintenanceMode || isRepairMode)
                 {
                     DataServerAppSettingsWrapper appSettings = Serializer.Deserialize<DataServerAppSettingsWrapper>(CommonNames.InstallerDataServerJson);
 
@@ -374,7 +374,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     // compared against the data server snapshot under the DATA_SERVER_ properties.
                     appServerName = correctPropertyValue(session, appServerName, appSettings.ServerHost, "DATA_SERVER_NAME");
                     appServerPort = correctPropertyValue(session, appServerPort, appSettings.ServerPort, "DATA_SERVER_PORT");
-                    certifiHash = correctPropertyValue(session, certifiHash, appSettings.CertificateHash, "CERTIFICATE_HASH");
+                    certificateHash = correctPropertyValue(session, certificateHash, appSettings.CertificateHash, "CERTIFICATE_HASH");
                     sharedFolder = correctPropertyValue(session, sharedFolder, appSettings.SharedPath, "SHARED_FOLDER");
                     networkLogFolder = correctPropertyValue(session, networkLogFolder, appSettings.NetworkLogPath, "NETWORK_LOG_STORAGE");
                     allowedIps = correctPropertyValue(session, allowedIps, appSettings.AllowedIps, "ALLOWED_ADDRESS");
@@ -388,9 +388,9 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // name and password go into the connection strings.
                 bool sqlIntegratedSecurity = integratedSecurity;
                 setDataServerJsonData(jsonPath, appServerName, appServerPort,
-                    certifiHash, sharedFolder, networkLogFolder, allowedIps,
+                    certificateHash, sharedFolder, networkLogFolder, allowedIps,
                     sqlServer, sqlIntegratedSecurity, sqlUsername,
-                    sqlPasword);
+                    sqlPassword);
             }
             catch (Exception ex)
             {
@@ -531,10 +531,10 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string changeListType = Util.ConvertValue<string>(args[16]);
                 string openedModes = Util.ConvertValue<string>(args[17]);
 
-                bool isMaintenaceMode = !string.IsNullOrWhiteSpace(changeListType);
-                bool isRepairMode = !isMaintenaceMode && !string.IsNullOrWhiteSpace(openedModes);
+                bool isMaintenanceMode = !string.IsNullOrWhiteSpace(changeListType);
+                bool isRepairMode = !isMaintenanceMode && !string.IsNullOrWhiteSpace(openedModes);
 
-                if (isMaintenaceMode || isRepairMode)
+                if (isMaintenanceMode || isRepairMode)
                 {
                     // The client snapshot supplies only language, heartbeat and vendor. Host and
                     // port come from the app server snapshot below.
@@ -589,7 +589,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
                 // Creates a certificate for the app server name and takes its thumbprint. Both
                 // servers are given the same thumbprint below.
-                string certifiHash = CertificateManager
+                string certificateHash = CertificateManager
                     .CreateAndGetCertificateThumbprint(appServerName);
 
                 setClientJsonData(clientJsonPath,
@@ -602,7 +602,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // both run on the same machine.
                 setAppServerJsonData(appserverJsonPath,
                     appServerName, appServerPort,
-                    certifiHash, appServerName, dataServerPort,
+                    certificateHash, appServerName, dataServerPort,
                     sessionDelay, sessionTimeout, ldap, licenseType,
                     sharedFolder, storageFolder, networkLogFolder);
 
@@ -610,7 +610,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // and password.
                 setDataServerJsonData(dataserverJsonPath,
                     appServerName, dataServerPort,
-                    certifiHash, sharedFolder, networkLogFolder, allowedIps,
+                    certificateHash, sharedFolder, networkLogFolder, allowedIps,
                     sqlserver, true, string.Empty,
                     string.Empty);
             }
@@ -778,7 +778,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 if (isInNetwork)
                 {
                     //Certificate
-                    extractAppServerCerfiticateHash(settingWrapper);
+                    extractAppServerCertificateHash(settingWrapper);
                 }
             }
         }
@@ -881,7 +881,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             wrapper.LicenseType = license.Attributes["type"].Value;
         }
 
-        private static void extractAppServerCerfiticateHash(AppServerAppSettingsWrapper wrapper)
+        private static void extractAppServerCertificateHash(AppServerAppSettingsWrapper wrapper)
         {
             using (Process netshProcess = new Process
             {
@@ -986,14 +986,14 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
                 extractDataServerConfigConnection(appConnectionConfigPath, settingWrapper);
 
-                string appDisCoonfigPath = Path.Combine(appdir, "AppDiscovery.config");
+                string appDiscoveryConfigPath = Path.Combine(appdir, "AppDiscovery.config");
 
-                if (!File.Exists(appDisCoonfigPath))
+                if (!File.Exists(appDiscoveryConfigPath))
                 {
                     throw new FileNotFoundException("Konfigurační soubor se nepodařilo nelézt!");
                 }
 
-                extractDataServerConfigDiscovery(appDisCoonfigPath, settingWrapper);
+                extractDataServerConfigDiscovery(appDiscoveryConfigPath, settingWrapper);
 
                 //AppConfig
 
@@ -1011,7 +1011,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 if (isInNetwork)
                 {
                     //Certificate
-                    extractDataServerCerfiticateHash(settingWrapper);
+                    extractDataServerCertificateHash(settingWrapper);
                 }
 
                 // Forces the legacy data server port to 8766 after the certificate lookup. This
@@ -1031,7 +1031,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             string thumbprint = jsonData["EndPoint"]["CertificateThumbprint"].ToString();
             string dataServerSharedPath = jsonData["AspeCyvavo"]["SharedStorage"]["Path"].ToString();
             string dataServerNetworkLogPath = jsonData["AspeCyvavo"]["NetworkLogStorage"]["Path"].ToString();
-            string dataServerIpAdresses = jsonData["AspeCyvavo"]["AllowedAddresses"]["IpAddress"].ToString();
+            string dataServerIpAddresses = jsonData["AspeCyvavo"]["AllowedAddresses"]["IpAddress"].ToString();
 
             // Only the cyvavo_master connection string is read. On write, cyvavo_cs gets a
             // string built from the same information.
@@ -1055,7 +1055,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             wrapper.ConnectionInfo = con;
             wrapper.ServerHost = host;
             wrapper.ServerPort = port;
-            wrapper.AllowedIps = dataServerIpAdresses;
+            wrapper.AllowedIps = dataServerIpAddresses;
             wrapper.SharedPath = dataServerSharedPath;
             wrapper.NetworkLogPath = dataServerNetworkLogPath;
             wrapper.CertificateHash = thumbprint;
@@ -1106,7 +1106,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             wrapper.AllowedIps = allowedAddresses.Attributes["ip_address"].Value;
         }
 
-        private static void extractDataServerCerfiticateHash(DataServerAppSettingsWrapper wrapper)
+        private static void extractDataServerCertificateHash(DataServerAppSettingsWrapper wrapper)
         {
             // Looks up the HTTPS binding at ServerPort. That port comes from AppDiscovery.config,
             // so this must run after extractDataServerConfigDiscovery and before ServerPort is
@@ -1149,7 +1149,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
         private static void setDataServerJsonData(string jsonPath, string serverHost,
             string dataServerPort, string certThumbprint, string sharedPath, string networkLogPath,
-            string allowedIps, string sqlServer, bool integratedSurity, string sqlConUserName,
+            string allowedIps, string sqlServer, bool integratedSecurity, string sqlConUserName,
             string sqlConPassword)
         {
             if (!File.Exists(jsonPath))
@@ -1172,7 +1172,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             SqlConnectionSimpleInfo info = new SqlConnectionSimpleInfo()
             {
                 ServerName = sqlServer,
-                IntegratedSecurity = integratedSurity,
+                IntegratedSecurity = integratedSecurity,
                 UserID = sqlConUserName,
                 Password = sqlConPassword
             };

@@ -419,14 +419,14 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // be seen there.
                 string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 string desktopRuntimeDir = programFiles + @"\dotnet\shared\Microsoft.WindowsDesktop.App";
-                string minDesktopVersionStringBank = "8.0.21";
+                string minDesktopVersionString = "8.0.21";
 
                 if (!Directory.Exists(desktopRuntimeDir))
                 {
                     return false;
                 }
 
-                Version minDesktopVersion = new Version(minDesktopVersionStringBank);
+                Version minDesktopVersion = new Version(minDesktopVersionString);
 
                 // Each subfolder name is a runtime version. Names that do not parse as a Version
                 // are ignored, so a preview folder such as 9.0.0-rc.1 never counts. Any parsed
@@ -454,14 +454,14 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             {
                 string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 string aspNetRuntimeDir = programFiles + @"\dotnet\shared\Microsoft.AspNetCore.App";
-                string minAspVersionStringBank = "8.0.21";
+                string minAspVersionString = "8.0.21";
 
                 if (!Directory.Exists(aspNetRuntimeDir))
                 {
                     return false;
                 }
 
-                Version minAspVersion = new Version(minAspVersionStringBank);
+                Version minAspVersion = new Version(minAspVersionString);
 
                 // Same rule as the desktop check: any folder whose name parses as a version at or
                 // above 8.0.21 passes.

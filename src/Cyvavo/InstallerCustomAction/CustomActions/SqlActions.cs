@@ -126,8 +126,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
                 // Both databases must use the same credential source. With SQL authentication they
                 // use the connect user, otherwise the admin user.
-                ConnectionInfo masterConn = useSqlAuthentication ? simpleInfo.CreateConnetionInfo("cyvavo_master") : fullInfo.CreateConnetionInfo("cyvavo_master");
-                ConnectionInfo csConn = useSqlAuthentication ? simpleInfo.CreateConnetionInfo("cyvavo_cs") : fullInfo.CreateConnetionInfo("cyvavo_cs");
+                ConnectionInfo masterConn = useSqlAuthentication ? simpleInfo.CreateConnectionInfo("cyvavo_master") : fullInfo.CreateConnectionInfo("cyvavo_master");
+                ConnectionInfo csConn = useSqlAuthentication ? simpleInfo.CreateConnectionInfo("cyvavo_cs") : fullInfo.CreateConnectionInfo("cyvavo_cs");
 
                 SqlScripts ss = new SqlScripts(masterConn, csConn, session);
                 // False selects the non-local install path. The local variant passes true.
@@ -169,8 +169,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     ServiceUser = serviceUser
                 };
 
-                ConnectionInfo masterConn = fullInfo.CreateConnetionInfo("cyvavo_master");
-                ConnectionInfo csConn = fullInfo.CreateConnetionInfo("cyvavo_cs");
+                ConnectionInfo masterConn = fullInfo.CreateConnectionInfo("cyvavo_master");
+                ConnectionInfo csConn = fullInfo.CreateConnectionInfo("cyvavo_cs");
 
                 SqlScripts ss = new SqlScripts(masterConn, csConn, session);
                 ss.RunUpdateScripts(installDirectory);
@@ -212,8 +212,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     ServiceUser = "LocalSystem"
                 };
 
-                ConnectionInfo masterConn = fullInfo.CreateConnetionInfo("cyvavo_master");
-                ConnectionInfo csConn = fullInfo.CreateConnetionInfo("cyvavo_cs");
+                ConnectionInfo masterConn = fullInfo.CreateConnectionInfo("cyvavo_master");
+                ConnectionInfo csConn = fullInfo.CreateConnectionInfo("cyvavo_cs");
                 SqlScripts ss = new SqlScripts(masterConn, csConn, session);
 
                 ss.RunInstallScripts(runProductStartedViaUIString, true, fullInfo, installDirectory);
@@ -247,8 +247,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     ServiceUser = "LocalSystem"
                 };
 
-                ConnectionInfo masterConn = fullInfo.CreateConnetionInfo("cyvavo_master");
-                ConnectionInfo csConn = fullInfo.CreateConnetionInfo("cyvavo_cs");
+                ConnectionInfo masterConn = fullInfo.CreateConnectionInfo("cyvavo_master");
+                ConnectionInfo csConn = fullInfo.CreateConnectionInfo("cyvavo_cs");
                 SqlScripts ss = new SqlScripts(masterConn, csConn, session);
 
                 ss.RunUpdateScripts(installDirectory);

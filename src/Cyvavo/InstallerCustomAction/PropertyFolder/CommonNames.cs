@@ -176,7 +176,7 @@ namespace Cyvavo.InstallerCustomAction.PropertyFolder
 
         public const string IsValidUserPassword = "VALIDATE_USER_PASSWORD";
 
-        public const string IsValidCerfiticateHash = "VALIDATE_CERT_HASH";
+        public const string IsValidCertificateHash = "VALIDATE_CERT_HASH";
 
         public const string UninstalledOldWix = "UNINSTALLED_OLD_WIX";
 
