@@ -340,8 +340,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             {
                 string[] args = session.CustomActionData.Split(';');
                 string appdir = Util.ConvertValue<string>(args[0]);
-                string appServerName = Util.ConvertValue<string>(args[1]);
-                string appServerPort = Util.ConvertValue<string>(args[2]);
+                string dataServerName = Util.ConvertValue<string>(args[1]);
+                string dataServerPort = Util.ConvertValue<string>(args[2]);
                 string certificateHash = Util.ConvertValue<string>(args[3]);
                 string sharedFolder = Util.ConvertValue<string>(args[4]);
                 string networkLogFolder = Util.ConvertValue<string>(args[5]);
@@ -352,7 +352,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 bool integratedSecurity = Util.ConvertValue<bool>(args[7]);
                 // The instance value passes through GetNewInstanceDataSource before use. The
                 // result is used only when integratedSecurity is true.
-                string sqlserver = Util
+                string instanceDataSource = Util
                     .GetNewInstanceDataSource(Util.ConvertValue<string>(args[8]));
                 string sqlServerName = Util.ConvertValue<string>(args[9]);
                 string sqlUsername = Util.ConvertValue<string>(args[10]);
@@ -370,10 +370,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 {
                     DataServerAppSettingsWrapper appSettings = Serializer.Deserialize<DataServerAppSettingsWrapper>(CommonNames.InstallerDataServerJson);
 
-                    // The data server host and port reuse the app-server-named variables. They are
-                    // compared against the data server snapshot under the DATA_SERVER_ properties.
-                    appServerName = correctPropertyValue(session, appServerName, appSettings.ServerHost, "DATA_SERVER_NAME");
-                    appServerPort = correctPropertyValue(session, appServerPort, appSettings.ServerPort, "DATA_SERVER_PORT");
+                    dataServerName = correctPropertyValue(session, dataServerName, appSettings.ServerHost, "DATA_SERVER_NAME");
+                    dataServerPort = correctPropertyValue(session, dataServerPort, appSettings.ServerPort, "DATA_SERVER_PORT");
                     certificateHash = correctPropertyValue(session, certificateHash, appSettings.CertificateHash, "CERTIFICATE_HASH");
                     sharedFolder = correctPropertyValue(session, sharedFolder, appSettings.SharedPath, "SHARED_FOLDER");
                     networkLogFolder = correctPropertyValue(session, networkLogFolder, appSettings.NetworkLogPath, "NETWORK_LOG_STORAGE");
@@ -383,11 +381,11 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string jsonPath = Path.Combine(appdir, "appsettings.json");
                 // With integrated security the converted instance name is the data source;
                 // otherwise the separately entered server name is used.
-                string sqlServer = integratedSecurity ? sqlserver : sqlServerName;
+                string sqlServer = integratedSecurity ? instanceDataSource : sqlServerName;
                 // Integrated security is written only when it was chosen; otherwise the SQL user
                 // name and password go into the connection strings.
                 bool sqlIntegratedSecurity = integratedSecurity;
-                setDataServerJsonData(jsonPath, appServerName, appServerPort,
+                setDataServerJsonData(jsonPath, dataServerName, dataServerPort,
                     certificateHash, sharedFolder, networkLogFolder, allowedIps,
                     sqlServer, sqlIntegratedSecurity, sqlUsername,
                     sqlPassword);
@@ -525,7 +523,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string networkLogFolder = Util.ConvertValue<string>(args[13]);
                 string allowedIps = Util.ConvertValue<string>(args[14]);
 
-                string sqlserver = Util
+                string instanceDataSource = Util
                     .GetNewInstanceDataSource(Util.ConvertValue<string>(args[15]));
 
                 string changeListType = Util.ConvertValue<string>(args[16]);
@@ -611,7 +609,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 setDataServerJsonData(dataserverJsonPath,
                     appServerName, dataServerPort,
                     certificateHash, sharedFolder, networkLogFolder, allowedIps,
-                    sqlserver, true, string.Empty,
+                    instanceDataSource, true, string.Empty,
                     string.Empty);
             }
             catch (Exception ex)
@@ -753,14 +751,14 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             else
             {
                 //AppDiscovery.config
-                string appConnectionConfigPath = Path.Combine(appdir, "AppDiscovery.config");
+                string appDiscoveryConfigPath = Path.Combine(appdir, "AppDiscovery.config");
 
-                if (!File.Exists(appConnectionConfigPath))
+                if (!File.Exists(appDiscoveryConfigPath))
                 {
                     throw new FileNotFoundException("Konfigurační soubor se nepodařilo nelézt!");
                 }
 
-                extractAppServerConfigDiscovery(appConnectionConfigPath, settingWrapper);
+                extractAppServerConfigDiscovery(appDiscoveryConfigPath, settingWrapper);
 
                 //AppConfig
 
@@ -864,7 +862,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 .SelectSingleNode(@"/configuration/custom_configuration/shared_storage");
             var fileStorage = appConfig
                 .SelectSingleNode(@"/configuration/custom_configuration/file_storage");
-            var sessionTimeout = appConfig
+            var clientAlive = appConfig
                 .SelectSingleNode(@"/configuration/custom_configuration/client_alive");
             var ldap = appConfig
                 .SelectSingleNode(@"/configuration/custom_configuration/default_ldap");
@@ -875,8 +873,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             wrapper.StoragePath = fileStorage.Attributes["path"].Value;
             // client_alive carries both session values: session_timeout becomes the timeout and
             // check_delay becomes the check interval.
-            wrapper.SessionTimeout = sessionTimeout.Attributes["session_timeout"].Value;
-            wrapper.SessionDelay = sessionTimeout.Attributes["check_delay"].Value;
+            wrapper.SessionTimeout = clientAlive.Attributes["session_timeout"].Value;
+            wrapper.SessionDelay = clientAlive.Attributes["check_delay"].Value;
             wrapper.Ldap = ldap.Attributes["ldap"].Value;
             wrapper.LicenseType = license.Attributes["type"].Value;
         }

@@ -93,7 +93,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string serviceUser = Util.ConvertValue<string>(parameters[13]);
                 // This is true only when parameter 14 is empty or whitespace. Any non-empty value,
                 // even "false", makes it false.
-                bool runProductStartedViaUIString = string.IsNullOrWhiteSpace(parameters[14]);
+                bool runProductStartedViaUI = string.IsNullOrWhiteSpace(parameters[14]);
 
                 //Install scripts
                 bool integratedSecurityFinal = (createNewInstance || (useSqlAuthentication ? adminUserCreateSqlServerLogins : integratedSecurity));
@@ -131,7 +131,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
                 SqlScripts ss = new SqlScripts(masterConn, csConn, session);
                 // False selects the non-local install path. The local variant passes true.
-                ss.RunInstallScripts(runProductStartedViaUIString, false, fullInfo, installDirectory);
+                ss.RunInstallScripts(runProductStartedViaUI, false, fullInfo, installDirectory);
                 return 0;
             }
             catch (Exception ex)
@@ -194,7 +194,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // directory. The data-server actions use the given directory as is.
                 string installDirectory = Path.Combine(Util.ConvertValue<string>(parameters[0]), @"Data Server");
                 string instanceNameString = Util.ConvertValue<string>(parameters[1]);
-                bool runProductStartedViaUIString = string.IsNullOrWhiteSpace(parameters[2]);
+                bool runProductStartedViaUI = string.IsNullOrWhiteSpace(parameters[2]);
 
                 //Running install scripts
                 string instanceName = Util.GetNewInstanceDataSource(instanceNameString);
@@ -216,7 +216,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 ConnectionInfo csConn = fullInfo.CreateConnectionInfo("cyvavo_cs");
                 SqlScripts ss = new SqlScripts(masterConn, csConn, session);
 
-                ss.RunInstallScripts(runProductStartedViaUIString, true, fullInfo, installDirectory);
+                ss.RunInstallScripts(runProductStartedViaUI, true, fullInfo, installDirectory);
                 return 0;
             }
             catch (Exception ex)

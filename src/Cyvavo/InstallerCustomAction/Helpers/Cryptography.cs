@@ -62,8 +62,8 @@ namespace Cyvavo.InstallerCustomAction.Helpers
 
         public string EncodeToShaString(string text)
         {
-            var sha256Hash = SHA512.Create();
-            return text == null ? null : Convert.ToBase64String(sha256Hash.ComputeHash(Encoding.UTF8.GetBytes(text)));
+            var sha512Hash = SHA512.Create();
+            return text == null ? null : Convert.ToBase64String(sha512Hash.ComputeHash(Encoding.UTF8.GetBytes(text)));
         }
 
         public byte[] EncodeToByteArray(byte[] pole)
