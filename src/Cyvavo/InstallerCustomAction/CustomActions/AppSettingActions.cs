@@ -384,10 +384,9 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 string sqlServer = integratedSecurity ? instanceDataSource : sqlServerName;
                 // Integrated security is written only when it was chosen; otherwise the SQL user
                 // name and password go into the connection strings.
-                bool sqlIntegratedSecurity = integratedSecurity;
                 setDataServerJsonData(jsonPath, dataServerName, dataServerPort,
                     certificateHash, sharedFolder, networkLogFolder, allowedIps,
-                    sqlServer, sqlIntegratedSecurity, sqlUsername,
+                    sqlServer, integratedSecurity, sqlUsername,
                     sqlPassword);
             }
             catch (Exception ex)

@@ -719,8 +719,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                         // StartName can be null for some services, for example drivers, in which
                         // case ToString throws and the caller reports a failure. Only the first
                         // result is used.
-                        string commandLine = service["StartName"].ToString();
-                        return commandLine;
+                        return service["StartName"].ToString();
                     }
                 }
             }
