@@ -51,7 +51,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
                 // Because "8765" counts as unset, a user who explicitly wants port 8765 keeps
                 // whatever port the existing config already holds.
-                if (appServerPort != "8765")
+                if (appServerPort != DefaultValues.AppServerPort)
                 {
                     settingWrapper.AppServerPort = appServerPort;
                 }
@@ -72,7 +72,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
 
                 var heartbeatNotification = session.GetProperty("HEARTBEAT_NOTIFICATION_DELAY");
 
-                if (heartbeatNotification != "60")
+                if (heartbeatNotification != DefaultValues.HeartbeatNotificationDelay)
                 {
                     settingWrapper.HeartbeatNotification = heartbeatNotification;
                 }
@@ -453,8 +453,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 //Set properties
 
                 session.SetProperty("LOCAL_SERVER_NAME", "localhost");
-                session.SetProperty("APP_SERVER_PORT", "8765");
-                session.SetProperty("DATA_SERVER_PORT", "8766");
+                session.SetProperty("APP_SERVER_PORT", DefaultValues.AppServerPort);
+                session.SetProperty("DATA_SERVER_PORT", DefaultValues.DataServerPort);
                 session.SetProperty("VENDOR", clientSettingWrapper.Vendor);
                 session.SetProperty("CLIENT_LANGUAGE", clientSettingWrapper.Language);
                 session.SetProperty("HEARTBEAT_NOTIFICATION_DELAY", clientSettingWrapper.HeartbeatNotification);
@@ -462,8 +462,8 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // Overwrites the parsed host and ports in the snapshot too. A later SetLocal run
                 // then reconciles against these fixed values.
                 appServerSettingWrapper.AppServerHost = "localhost";
-                appServerSettingWrapper.AppServerPort = "8765";
-                appServerSettingWrapper.DataServerPort = "8766";
+                appServerSettingWrapper.AppServerPort = DefaultValues.AppServerPort;
+                appServerSettingWrapper.DataServerPort = DefaultValues.DataServerPort;
                 session.SetProperty("SESSION_DELAY", appServerSettingWrapper.SessionDelay);
                 session.SetProperty("SESSION_TIMEOUT", appServerSettingWrapper.SessionTimeout);
                 session.SetProperty("DOMAIN_NAME", appServerSettingWrapper.Ldap);
@@ -848,7 +848,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
             // Legacy app server configs hold no separate data server address. The data server is
             // assumed to sit on the same host at the fixed port 8766.
             wrapper.DataServerHost = hostAndPort.Item1;
-            wrapper.DataServerPort = "8766";
+            wrapper.DataServerPort = DefaultValues.DataServerPort;
         }
 
         private static void extractAppServerConfigApp(string configFilePath,
@@ -1014,7 +1014,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                 // Forces the legacy data server port to 8766 after the certificate lookup. This
                 // overrides the port parsed from the discovery address, so the lookup uses the old
                 // port and the wrapper reports the fixed one.
-                settingWrapper.ServerPort = "8766";
+                settingWrapper.ServerPort = DefaultValues.DataServerPort;
             }
         }
 

@@ -797,7 +797,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                     {
                         // Choice 2 means a new password is entered, so only its format is checked
                         // here and no database is contacted.
-                        if (passwordChoice == 2)
+                        if (passwordChoice == (int)AdminUserPasswordPreset.New)
                         {
                             string passwordValue = aSession.GetProperty("ESTI_PASSWORD");
                             if (!Validator.Instance.IsValidUserPassword(passwordValue))
@@ -809,7 +809,7 @@ namespace Cyvavo.InstallerCustomAction.CustomActions
                         // Choice 1 needs existing accounts, so this branch connects with the
                         // SQL_CON_* values from the existing-instance screen. It assumes those
                         // values were already validated there.
-                        if (passwordChoice == 1)
+                        if (passwordChoice == (int)AdminUserPasswordPreset.Current)
                         {
                             string dataServerSQLSpojeni = aSession.GetProperty("SQL_CON_SERVERNAME");
                             string useWin = aSession.GetProperty("SQL_CON_WINLOGIN");
