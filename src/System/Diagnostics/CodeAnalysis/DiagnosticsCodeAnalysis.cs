@@ -5,8 +5,8 @@ namespace System.Diagnostics.CodeAnalysis {
   /// and is not inherited.
   /// </summary>
   [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-  internal sealed class ParameterReturnValueAttribute : Attribute {
-    public ParameterReturnValueAttribute(bool returnValue) {
+  internal sealed class MaybeNullWhenAttribute : Attribute {
+    public MaybeNullWhenAttribute(bool returnValue) {
       ReturnValue = returnValue;
     }
 
@@ -14,8 +14,8 @@ namespace System.Diagnostics.CodeAnalysis {
   }
 
   [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-  internal sealed class ParameterReturnFlagAttribute : Attribute {
-    public ParameterReturnFlagAttribute(bool returnValue) {
+  internal sealed class NotNullWhenAttribute : Attribute {
+    public NotNullWhenAttribute(bool returnValue) {
       ReturnValue = returnValue;
     }
 
@@ -28,8 +28,8 @@ namespace System.Diagnostics.CodeAnalysis {
   [AttributeUsage(
     AttributeTargets.Property | AttributeTargets.Parameter | AttributeTargets.ReturnValue,
     AllowMultiple = true, Inherited = false)]
-  internal sealed class ParameterNameAttribute : Attribute {
-    public ParameterNameAttribute(string parameterName) {
+  internal sealed class NotNullIfNotNullAttribute : Attribute {
+    public NotNullIfNotNullAttribute(string parameterName) {
       ParameterName = parameterName;
     }
 
@@ -38,19 +38,19 @@ namespace System.Diagnostics.CodeAnalysis {
 
   [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property,
     Inherited = false, AllowMultiple = true)]
-  internal sealed class MemberNamesAttribute : Attribute {
+  internal sealed class MemberNotNullAttribute : Attribute {
 
     /// <summary>
     /// The single-name overload wraps the name in a one-element array.
     /// </summary>
-    public MemberNamesAttribute(string member) {
+    public MemberNotNullAttribute(string member) {
       Members = new[] { member };
     }
 
     /// <summary>
     /// The params array is stored as passed, not copied, and an explicit null is kept.
     /// </summary>
-    public MemberNamesAttribute(params string[] members) {
+    public MemberNotNullAttribute(params string[] members) {
       Members = members;
     }
 

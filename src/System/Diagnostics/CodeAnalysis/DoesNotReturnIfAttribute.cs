@@ -4,8 +4,8 @@ namespace System.Diagnostics.CodeAnalysis {
   /// Parameter-only and not inherited, it holds one read-only flag.
   /// </summary>
   [AttributeUsage(AttributeTargets.Parameter, Inherited = false)]
-  internal sealed class ParameterFlagAttribute : Attribute {
-    public ParameterFlagAttribute(bool parameterValue) {
+  internal sealed class DoesNotReturnIfAttribute : Attribute {
+    public DoesNotReturnIfAttribute(bool parameterValue) {
       ParameterValue = parameterValue;
     }
 

@@ -3,12 +3,12 @@ namespace System.Runtime.InteropServices {
   /// One per method and not inherited. It only stores the import settings.
   /// </summary>
   [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
-  internal sealed class NativeLibraryImportAttribute : Attribute {
+  internal sealed class LibraryImportAttribute : Attribute {
 
     /// <summary>
     /// Name of the DLL to import
     /// </summary>
-    public NativeLibraryImportAttribute(string libraryName) {
+    public LibraryImportAttribute(string libraryName) {
       // The library name is stored as given. EntryPoint and the other options stay null, at the
       // enum's zero value, or false until set.
       LibraryName = libraryName;
@@ -27,7 +27,7 @@ namespace System.Runtime.InteropServices {
     /// <summary>
     /// Marshalling method for string arguments
     /// </summary>
-    public NativeStringMarshalingMode StringMarshalling { get; set; }
+    public StringMarshalling StringMarshalling { get; set; }
 
     /// <summary>
     /// Customized string marshalling type.

@@ -1,9 +1,9 @@
 namespace System.Runtime.InteropServices {
   /// <summary>
-  /// How NativeLibraryImportAttribute marshals string arguments. Custom, the zero value, is the
+  /// How LibraryImportAttribute marshals string arguments. Custom, the zero value, is the
   /// attribute's default and defers to StringMarshallingCustomType.
   /// </summary>
-  internal enum NativeStringMarshalingMode {
+  internal enum StringMarshalling {
     Custom = 0
   }
 }
